@@ -269,14 +269,14 @@ namespace Rt2XmlCmnSvr
                 {
                     if (this.m_ElemTy == NS2_BrowseModeConstants.OPC_NS_LEAFS)
                     {
-                        if (element.IsLeaf())
+                        if (element.IsNode())
                         {
                             ret = false;
                         }
                     }
-                    else
+                    else if (this.m_ElemTy == NS2_BrowseModeConstants.OPC_NS_BRANCHS)
                     {
-                        if (element.IsNode())
+                        if (element.IsLeaf())
                         {
                             ret = false;
                         }

@@ -57,7 +57,7 @@ namespace Rt2XmlCmnSvr
 
         public Int32 Initialize(String sUrl)
         {
-            Int32 hr = (Int32)ResultIDS.E_FAIL;
+            Int32 hr = (Int32)ErrorCodes.E_FAIL;
             try
             {
                 Tracer.TraceInfo("> COpcDaServer.Initialize '{0}", (sUrl != null && sUrl.Contains("@")) ? "<url with credentials>" : sUrl);
@@ -336,7 +336,7 @@ namespace Rt2XmlCmnSvr
                     }
                     else
                     {
-                        arErrors[i] = (Int32)ResultIDS.E_INVALIDITEMID;
+                        arErrors[i] = (Int32)ErrorCodes.E_INVALID_ITEM_NAME;
                         arQualities[i] = Rt2XmlCmnSvr.Utilities.Converter.m_IvarQualityBad;
                         arTimestamps[i] = DateTime.UtcNow;
                     }
@@ -395,7 +395,7 @@ namespace Rt2XmlCmnSvr
                     }
                 }
                 j = 0;
-                Int32 hrBase = (Int32)ResultIDS.E_INVALIDITEMID;
+                Int32 hrBase = (Int32)ErrorCodes.E_INVALID_ITEM_NAME;
                 ResultID rId = null;
                 for (int i = 0; i < items.Length; i++)
                 {
@@ -844,7 +844,7 @@ namespace Rt2XmlCmnSvr
 
         private Int32 InitializeXmlService(String sUrl)
         {
-            Int32 hr = (Int32)ResultIDS.E_FAIL;
+            Int32 hr = (Int32)ErrorCodes.E_FAIL;
             if (m_Url == null) throw new System.ArgumentNullException("url");
 
             try
@@ -871,7 +871,7 @@ namespace Rt2XmlCmnSvr
                 if (IsConnected)
                 {
                     Tracer.Trace0("Service {0} connected.", m_Url);
-                    hr = (Int32)ResultIDS.S_OK;
+                    hr = (Int32)ErrorCodes.S_OK;
                 }
             }
             catch (WebException e)

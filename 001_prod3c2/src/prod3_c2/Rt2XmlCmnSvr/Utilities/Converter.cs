@@ -324,17 +324,17 @@ namespace Rt2XmlCmnSvr.Utilities
 			if (result.Name == Opc.ResultID.S_FALSE.Name) return ErrorCodes.S_FALSE;
 			if (result.Name == Opc.ResultID.E_FAIL.Name) return ErrorCodes.E_FAIL;
 			if (result.Name == Opc.ResultID.E_OUTOFMEMORY.Name) return ErrorCodes.E_OUTOFMEMORY;
-			if (result.Name == Opc.ResultID.Da.E_BADTYPE.Name) return ErrorCodes.OPC_E_BADTYPE;
-			if (result.Name == Opc.ResultID.Da.E_UNKNOWN_ITEM_NAME.Name) return ErrorCodes.OPC_E_UNKNOWNITEMID;
-			if (result.Name == Opc.ResultID.Da.E_UNKNOWN_ITEM_PATH.Name) return ErrorCodes.OPC_E_UNKNOWNITEMID;
-			if (result.Name == Opc.ResultID.Da.E_INVALID_ITEM_NAME.Name) return ErrorCodes.OPC_E_INVALIDITEMID;
-			if (result.Name == Opc.ResultID.Da.E_INVALID_ITEM_PATH.Name) return ErrorCodes.OPC_E_INVALIDITEMID;
-			if (result.Name == Opc.ResultID.Da.E_INVALID_FILTER.Name) return ErrorCodes.OPC_E_INVALIDFILTER;
-			if (result.Name == Opc.ResultID.Da.S_UNSUPPORTEDRATE.Name) return ErrorCodes.OPC_S_UNSUPPORTEDRATE;
-			if (result.Name == Opc.ResultID.Da.E_RANGE.Name) return ErrorCodes.OPC_E_RANGE;
-			if (result.Name == Opc.ResultID.Da.S_CLAMP.Name) return ErrorCodes.OPC_S_CLAMP;
-			if (result.Name == Opc.ResultID.Da.E_INVALID_PID.Name) return ErrorCodes.OPC_E_INVALIDPID;
-			if (result.Name == Opc.ResultID.Da.S_DATAQUEUEOVERFLOW.Name) return ErrorCodes.OPC_S_DATAQUEUEOVERFLOW;
+			if (result.Name == Opc.ResultID.Da.E_BADTYPE.Name) return ErrorCodes.E_BADTYPE;
+			if (result.Name == Opc.ResultID.Da.E_UNKNOWN_ITEM_NAME.Name) return ErrorCodes.E_UNKNOWN_ITEM_NAME;
+			if (result.Name == Opc.ResultID.Da.E_UNKNOWN_ITEM_PATH.Name) return ErrorCodes.E_UNKNOWN_ITEM_NAME;
+			if (result.Name == Opc.ResultID.Da.E_INVALID_ITEM_NAME.Name) return ErrorCodes.E_INVALID_ITEM_NAME;
+			if (result.Name == Opc.ResultID.Da.E_INVALID_ITEM_PATH.Name) return ErrorCodes.E_INVALID_ITEM_NAME;
+			if (result.Name == Opc.ResultID.Da.E_INVALID_FILTER.Name) return ErrorCodes.E_INVALID_FILTER;
+			if (result.Name == Opc.ResultID.Da.S_UNSUPPORTEDRATE.Name) return ErrorCodes.S_UNSUPPORTEDRATE;
+			if (result.Name == Opc.ResultID.Da.E_RANGE.Name) return ErrorCodes.E_RANGE;
+			if (result.Name == Opc.ResultID.Da.S_CLAMP.Name) return ErrorCodes.S_CLAMP;
+			if (result.Name == Opc.ResultID.Da.E_INVALID_PID.Name) return ErrorCodes.E_INVALID_PID;
+			if (result.Name == Opc.ResultID.Da.S_DATAQUEUEOVERFLOW.Name) return ErrorCodes.S_DATAQUEUEOVERFLOW;
 			if (result.Name == Opc.ResultID.Da.E_READONLY.Name) return unchecked((int)0xC0040006);
 			if (result.Name == Opc.ResultID.Da.E_WRITEONLY.Name) return unchecked((int)0xC0040006);
 			if (result.Name == Opc.ResultID.E_NETWORK_ERROR.Name) return unchecked((int)0x80010105);
@@ -349,34 +349,34 @@ namespace Rt2XmlCmnSvr.Utilities
 
 			switch (opcCode)
 			{
-				case ErrorCodes.OPC_E_BADTYPE:
+				case ErrorCodes.E_BADTYPE:
 					insCode = ErrorCodes.E_FAIL;
 					break;
 				case unchecked((int)0xC0040006): // bad access rights
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_E_UNKNOWNITEMID:
+				case ErrorCodes.E_UNKNOWN_ITEM_NAME:
 					insCode = unchecked((int)0xC0048101);
 					break;
-				case ErrorCodes.OPC_E_INVALIDITEMID:
+				case ErrorCodes.E_INVALID_ITEM_NAME:
 					insCode = unchecked((int)0xC0048101);
 					break;
-				case ErrorCodes.OPC_E_INVALIDFILTER:
+				case ErrorCodes.E_INVALID_FILTER:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_E_RANGE:
+				case ErrorCodes.E_RANGE:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_E_INVALIDPID:
+				case ErrorCodes.E_INVALID_PID:
 					insCode = unchecked((int)0xC0048103);
 					break;
-				case ErrorCodes.OPC_S_CLAMP:
+				case ErrorCodes.S_CLAMP:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_S_DATAQUEUEOVERFLOW:
+				case ErrorCodes.S_DATAQUEUEOVERFLOW:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_S_UNSUPPORTEDRATE:
+				case ErrorCodes.S_UNSUPPORTEDRATE:
 					insCode = ErrorCodes.E_FAIL;
 					break;
 				default:
@@ -421,34 +421,34 @@ namespace Rt2XmlCmnSvr.Utilities
 
 			switch (opcCode)
 			{
-				case ErrorCodes.OPC_E_BADTYPE:
+				case ErrorCodes.E_BADTYPE:
 					insCode = unchecked((int)0xC0048001);
 					break;
 				case unchecked((int)0xC0040006): // bad access rights
 					insCode = unchecked((int)0xC0048005);
 					break;
-				case ErrorCodes.OPC_E_UNKNOWNITEMID:
+				case ErrorCodes.E_UNKNOWN_ITEM_NAME:
 					insCode = unchecked((int)0xC0048002);
 					break;
-				case ErrorCodes.OPC_E_INVALIDITEMID:
+				case ErrorCodes.E_INVALID_ITEM_NAME:
 					insCode = unchecked((int)0xC0048002);
 					break;
-				case ErrorCodes.OPC_E_INVALIDFILTER:
+				case ErrorCodes.E_INVALID_FILTER:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_E_RANGE:
+				case ErrorCodes.E_RANGE:
 					insCode = unchecked((int)0xC0048008);
 					break;
-				case ErrorCodes.OPC_E_INVALIDPID:
+				case ErrorCodes.E_INVALID_PID:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_S_CLAMP:
+				case ErrorCodes.S_CLAMP:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_S_DATAQUEUEOVERFLOW:
+				case ErrorCodes.S_DATAQUEUEOVERFLOW:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case ErrorCodes.OPC_S_UNSUPPORTEDRATE:
+				case ErrorCodes.S_UNSUPPORTEDRATE:
 					insCode = ErrorCodes.E_FAIL;
 					break;
 				default:
