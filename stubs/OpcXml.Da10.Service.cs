@@ -469,12 +469,22 @@ namespace OpcXml.Da10
                 value.ResultID = Opc.ResultID.Da.E_UNKNOWN_ITEM_NAME.Name;
                 return value;
             }
-            value.Value = item.Value;
+            value.Value = Copy(item.Value);
             value.Quality = new OPCQuality();
             value.Quality.QualityField = qualityBits.good;
             value.Timestamp = item.Timestamp;
             value.TimestampSpecified = returnItemTime;
             return value;
+        }
+
+        // a copy of the value, as a reply that crossed the wire carries
+        private static object Copy(object value)
+        {
+            if (value is string)
+                return new string(((string)value).ToCharArray());
+            Array box = Array.CreateInstance(value.GetType(), 1);
+            box.SetValue(value, 0);
+            return box.GetValue(0);
         }
 
         // the item's properties by name (all where names is null), with their values if asked
