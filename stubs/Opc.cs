@@ -77,40 +77,32 @@ namespace Opc
         {
             return Name.GetHashCode();
         }
-
-        public override string ToString()
-        {
-            return Name.Name;
-        }
     }
 
     public class ResultIDException : Exception
     {
-        public ResultIDException(ResultID result, string message, Exception inner) : base(message, inner)
+        public ResultIDException(string message, Exception inner) : base(message, inner)
         {
-            Result = result;
         }
-
-        public ResultID Result { get; private set; }
     }
 
     public class ConnectFailedException : ResultIDException
     {
-        public ConnectFailedException(Exception e) : base(ResultID.E_NETWORK_ERROR, "Could not connect to server.", e)
+        public ConnectFailedException(Exception e) : base("Could not connect to server.", e)
         {
         }
     }
 
     public class AccessDeniedException : ResultIDException
     {
-        public AccessDeniedException(Exception e) : base(ResultID.E_NETWORK_ERROR, "The server refused the connection.", e)
+        public AccessDeniedException(Exception e) : base("The server refused the connection.", e)
         {
         }
     }
 
     public class NotConnectedException : ResultIDException
     {
-        public NotConnectedException() : base(ResultID.E_FAIL, "The server is not connected.", null)
+        public NotConnectedException() : base("The server is not connected.", null)
         {
         }
     }

@@ -219,7 +219,7 @@ namespace OpcXml.Da10
                 List<BrowseElement> children = new List<BrowseElement>();
                 foreach (Item item in m_Items)
                 {
-                    if (!item.Name.StartsWith(prefix) || item.Name.Length == prefix.Length)
+                    if (!item.Name.StartsWith(prefix))
                         continue;
                     string rest = item.Name.Substring(prefix.Length);
                     int separator = rest.IndexOf('/');
