@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Rt2XmlCmnSvr.OpcAddressSpace;
 using Siemens.MELBOURNE_Lib;
 using Xunit;
 using Mode = Siemens.MELBOURNE_Lib.NS2_BrowseModeConstants;
@@ -76,17 +75,20 @@ namespace Rt2XmlCmnSvr.Tests
             INSInfo2 nsInfo = Host.Connect("entries-" + mode);
             Assert.Equal(0, nsInfo.ChangePosition("Plant", null, Move.NS2_M_POSITION));
             INSEntries2 entries = nsInfo.GetNSEntries("*", mode | Mode.OPC_NS_RELATIVE, null, 0);
+            entries.AttributeIDs = new int[] { 1, 2 };
 
             List<string> listed = new List<string>();
+            List<object[]> enumerated = new List<object[]>();
             foreach (object[] entry in entries)
             {
                 listed.Add((string)entry[0]);
+                enumerated.Add(entry);
                 Assert.Equal(mode == Mode.OPC_NS_BRANCHS || (string)entry[0] != "Mode", (bool)entry[2]);
             }
             Assert.Equal(expected, listed);
             Assert.Equal(expected.Length, entries.Count);
             for (int i = 0; i < expected.Length; i++)
-                Assert.Equal(expected[i], ((CElement)entries[i]).Name);
+                Assert.Equivalent(enumerated[i], entries[i], strict: true);
         }
 
         [Fact]

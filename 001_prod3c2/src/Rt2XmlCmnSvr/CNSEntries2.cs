@@ -110,7 +110,7 @@ namespace Rt2XmlCmnSvr
                     {
                         if (index == Index)
                         {
-                            result = current;
+                            result = this.Entry(current);
                             break;
                         }
                         else
@@ -132,26 +132,30 @@ namespace Rt2XmlCmnSvr
         {
             get
             {
-                CElement e = this.m_OpcEnumerator.Current;
-                CNSEntry entry = new CNSEntry(e, this.m_Filter.Absolut);
-
-                if (this.m_AttributeIDs != null && this.m_AttributeIDs.Length > 0)
-                {
-                    try
-                    {
-                        Object values;
-                        Object errors;
-                        this.m_OpcPosition.Root.GetItemProperties(this.m_OpcEnumerator.Current.Name, this.m_OpcPosition.FullPath, this.m_AttributeIDs, out values, out errors);
-                        entry.Data[5] = values;
-                    }
-                    catch (Exception exc)
-                    {
-                        Tracer.TraceError("CNSEntries2.Current exception 0x{0:X} '{1}' in AddressSpace.GetItemProperties", Marshal.GetExceptionCode(), exc.Message);
-                    }
-                }
-
-                return entry.Data;
+                return this.Entry(this.m_OpcEnumerator.Current);
             }
+        }
+
+        private Object Entry(CElement e)
+        {
+            CNSEntry entry = new CNSEntry(e, this.m_Filter.Absolut);
+
+            if (this.m_AttributeIDs != null && this.m_AttributeIDs.Length > 0)
+            {
+                try
+                {
+                    Object values;
+                    Object errors;
+                    this.m_OpcPosition.Root.GetItemProperties(e.Name, this.m_OpcPosition.FullPath, this.m_AttributeIDs, out values, out errors);
+                    entry.Data[5] = values;
+                }
+                catch (Exception exc)
+                {
+                    Tracer.TraceError("CNSEntries2.Current exception 0x{0:X} '{1}' in AddressSpace.GetItemProperties", Marshal.GetExceptionCode(), exc.Message);
+                }
+            }
+
+            return entry.Data;
         }
 
         bool System.Collections.IEnumerator.MoveNext()
