@@ -77,15 +77,13 @@ namespace Rt2XmlCmnSvr.Tests
             INSEntries2 entries = nsInfo.GetNSEntries("*", mode | Mode.OPC_NS_RELATIVE, null, 0);
             entries.AttributeIDs = new int[] { 1, 2 };
 
-            List<string> listed = new List<string>();
             List<object[]> enumerated = new List<object[]>();
             foreach (object[] entry in entries)
             {
-                listed.Add((string)entry[0]);
                 enumerated.Add(entry);
                 Assert.Equal(mode == Mode.OPC_NS_BRANCHS || (string)entry[0] != "Mode", (bool)entry[2]);
             }
-            Assert.Equal(expected, listed);
+            Assert.Equal(expected, enumerated.ConvertAll(entry => (string)entry[0]));
             Assert.Equal(expected.Length, entries.Count);
             for (int i = 0; i < expected.Length; i++)
                 Assert.Equivalent(enumerated[i], entries[i], strict: true);
