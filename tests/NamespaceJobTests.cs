@@ -104,6 +104,7 @@ namespace Rt2XmlCmnSvr.Tests
             Assert.Equal("<@>Plant/Tank1/Level", listed[0][0]);
             Assert.Equal(new object[] { (short)VarEnum.VT_R8, 12.5 }, (object[])listed[0][5]);
             Assert.Equal("<@>Plant/Tank1/Setpoint", listed[1][0]);
+            Assert.Equal(1, nsInfo.GetNSEntries("*evel", Mode.OPC_NS_LEAFS, null, 0).Count);
         }
 
         [Fact]

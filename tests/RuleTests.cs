@@ -43,6 +43,13 @@ namespace Rt2XmlCmnSvr.Tests
             errors = new long[] { (int)opcCode };
             Converter.HResult_Opc2INSInfo2(ref errors);
             Assert.Equal((int)insInfo2Code, ((long[])errors)[0]);
+
+            object error = (int)opcCode;
+            Converter.HResult_Opc2IVar2(ref error);
+            Assert.Equal((object)(int)ivar2Code, error);
+            error = (int)opcCode;
+            Converter.HResult_Opc2INSInfo2(ref error);
+            Assert.Equal((object)(int)insInfo2Code, error);
         }
 
         [Fact]
@@ -114,6 +121,33 @@ namespace Rt2XmlCmnSvr.Tests
             {
                 var.Cancel(fastID);
                 var.Cancel(slowID);
+            }
+        }
+
+        [Fact]
+        public void ReadVarCyclic_SameItemAtTwoRatesInOneRequest_ALaterRequestGetsItsInitialValue()
+        {
+            IVar2 var = Host.Connect("one-request-two-rates");
+            int[] handle = Host.Lookup(var, "<@>Plant/Pump1/Label");
+            Callback callback = new Callback();
+            int firstID = 0, laterID = 0;
+            try
+            {
+                object rates, errors;
+                Assert.Equal(0, var.ReadVarCyclic(Missing, new int[] { handle[0], handle[0] }, new int[] { 1, 2 },
+                    callback, null, null, new int[] { 1000, 200 }, out rates, ref firstID, out errors, null));
+                Assert.True(callback.WaitFor(c => "Pump A".Equals(c.Value)));
+                Assert.Equal(0, var.Cancel(firstID));
+
+                callback.Clear();
+                Assert.Equal(0, var.ReadVarCyclic(Missing, handle, new int[] { 3 }, callback, null, null,
+                    new int[] { 1000 }, out rates, ref laterID, out errors, null));
+                Assert.True(callback.WaitFor(c => c.ClientHandle == 3 && "Pump A".Equals(c.Value)));
+            }
+            finally
+            {
+                var.Cancel(firstID);
+                var.Cancel(laterID);
             }
         }
     }

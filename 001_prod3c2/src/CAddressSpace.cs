@@ -31,7 +31,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
       CBranch result = this;
       if (path.Length > 0) {
         CElement element = GlobalLookup(path);
-        result = (CBranch)element;
+        result = element as CBranch;
       }
       return result;
     }
@@ -42,7 +42,10 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
 
       if (result != null) {
         CElement element = result.Lookup(nodeName);
-        if (element.IsNode()) {
+        if (element == null) {
+          result = null;
+        }
+        else if (element.IsNode()) {
           result = (CBranch)element;
         }
         else {
@@ -166,6 +169,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
               }
               else {
                 aErrors[i] = E_INVALIDPID;
+                nbBadProperties = 1;
               }
             }
           }
@@ -174,6 +178,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
               aErrors[i] = E_INVALIDPID;                   // Do not return detailed error,
               aValues[i] = new object();                   // server could fix problem later.
             }
+            nbBadProperties = 1;
           }
           #endregion
         }
@@ -348,7 +353,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
           sNames = sItemPath.Split(this.m_ElemName_arDelimiterEx);
 
           for (int i = 0; (branch != null) && (i < sNames.Length); ++i) {
-            CBranch b = (CBranch)branch;
+            CBranch b = branch as CBranch;
             if (b != null) {
               GetChildren(b);
               branch = b.Lookup(sNames[i]);
@@ -363,7 +368,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
         if (sItemName.Length > 0) {
           sNames = sItemName.Split(m_ElemName_arDelimiterEx);
           for (int i = 0; (branch != null) && (i < sNames.Length); ++i) {
-            CBranch b = (CBranch)branch;
+            CBranch b = branch as CBranch;
             if (b != null) {
               GetChildren(b);
               branch = b.Lookup(sNames[i]);
@@ -386,7 +391,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
 
         CElement element = this;
         for (int i = 0; (element != null) && (i < path.Length); ++i) {
-          CBranch b = (CBranch)element;
+          CBranch b = element as CBranch;
           if (b != null) {
             GetChildren(b);
             element = b.Lookup(path[i]);
@@ -586,6 +591,8 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
               Monitor.Enter(this);  // Multiple COM thread could browse same element
               if (!brwsPosition.IsBrowsed) {
                 brwsPosition.AddElements(browseElements, this);
+                // browsed with the last part, under the lock: no other thread adds these children again
+                brwsPosition.IsBrowsed = !pMore || (continuationPoint == null) || (continuationPoint.Length == 0);
               }
             }
             finally {
@@ -618,7 +625,6 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
               }
             }
           }
-          brwsPosition.IsBrowsed = true;
         }
       }
     }

@@ -229,7 +229,14 @@ namespace Rt2XmlCmnSvr
                 this.m_RegularExpression = null;
                 if (this.m_NameFilter.Length > 0 && this.m_NameFilter != "*")
                 {
-                    this.m_RegularExpression = new Regex(this.m_NameFilter);
+                    try
+                    {
+                        this.m_RegularExpression = new Regex(this.m_NameFilter);
+                    }
+                    catch (ArgumentException)
+                    {   // no regular expression but a wildcard filter such as "*Level": * any characters, ? one
+                        this.m_RegularExpression = new Regex("^" + Regex.Escape(this.m_NameFilter).Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
+                    }
                 }
 
                 // Specialized type filter

@@ -6,6 +6,7 @@ namespace Rt2XmlCmnSvr
     using System;
     using System.Runtime.InteropServices;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Threading;
 
     class COpcDaGroup
@@ -57,8 +58,12 @@ namespace Rt2XmlCmnSvr
                     if (theSubscription != null)
                     {
                         theSubscription.RemoveItem(item);
+                        m_ItemsToRemove.Add(item, theSubscription);
                     }
-                    m_ItemsToRemove.Add(item, theSubscription);
+                    else
+                    {   // not subscribed yet: it leaves the items to add
+                        m_ItemsToAdd = new Queue<CItem>(m_ItemsToAdd.Where(queued => queued != item));
+                    }
                 }
             }
             finally

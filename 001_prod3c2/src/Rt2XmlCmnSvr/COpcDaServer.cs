@@ -917,7 +917,7 @@ namespace Rt2XmlCmnSvr
                     {
                         CheckStatus();
                     }
-                    catch (WebException e)
+                    catch (Exception e)
                     {
                         string s = e.Message;
                     }

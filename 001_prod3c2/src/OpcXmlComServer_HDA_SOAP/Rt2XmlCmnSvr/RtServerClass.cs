@@ -281,6 +281,14 @@ namespace Rt2XmlCmnSvr
                     AbsoluteAddresses = arAddrs;
                     Errors = Errs;
                 }
+                else
+                {   // one element name: look it up as an array of one
+                    object Addrs, Errs;
+                    hr = (this as INSInfo2).LookupVar(new string[] { (string)ElementNames }, IDs, FullName,
+                        out ServerNames, out Addrs, out Errs);
+                    AbsoluteAddresses = ((string[])Addrs)[0];
+                    Errors = ((int[])Errs)[0];
+                }
             }
             catch (Exception exc)
             {
@@ -933,16 +941,19 @@ namespace Rt2XmlCmnSvr
         private CRtGroup GetGroup(ref int requestID, IReadVarAsyncCallback2 clientCallback)
         {
             CRtGroup rtGroup = null;
-            if (requestID == 0)
-            {  // Add a new Subscription and return reference
-                requestID = NextGroupID();
-                rtGroup = new CRtGroup(this, clientCallback, requestID);
-                m_Groups[requestID] = rtGroup;
-            }
-            else
-            {  // Return the existing Group
-                if (m_Groups.ContainsKey(requestID))
-                    rtGroup = m_Groups[requestID];
+            lock (this)
+            {
+                if (requestID == 0)
+                {  // Add a new Subscription and return reference
+                    requestID = NextGroupID();
+                    rtGroup = new CRtGroup(this, clientCallback, requestID);
+                    m_Groups[requestID] = rtGroup;
+                }
+                else
+                {  // Return the existing Group
+                    if (m_Groups.ContainsKey(requestID))
+                        rtGroup = m_Groups[requestID];
+                }
             }
             return rtGroup;
         }
@@ -969,20 +980,23 @@ namespace Rt2XmlCmnSvr
         {
             CItem[] rtItems = new CItem[arServerHandles.Length];
 
-            for (int i = 0; i < rtItems.Length; i++)
+            lock (this)
             {
-                if (m_Items.ContainsKey(arServerHandles[i]))
+                for (int i = 0; i < rtItems.Length; i++)
                 {
-                    rtItems[i] = m_Items[arServerHandles[i]];
-                    arErrors[i] = 0;
-                    Tracer.TraceInfo("CRtServer.GetItems srvHandle {0}, item '{1}'",
-                        arServerHandles[i], rtItems[i].RuntimeName);
-                }
-                else
-                {
-                    arErrors[i] = -1073446910; // IVAR2_E_INVALIDITEM
-                    Tracer.TraceInfo("CRtServer.GetItems srvHandle {0} IVAR2_E_INVALIDITEM",
-                        arServerHandles[i]);
+                    if (m_Items.ContainsKey(arServerHandles[i]))
+                    {
+                        rtItems[i] = m_Items[arServerHandles[i]];
+                        arErrors[i] = 0;
+                        Tracer.TraceInfo("CRtServer.GetItems srvHandle {0}, item '{1}'",
+                            arServerHandles[i], rtItems[i].RuntimeName);
+                    }
+                    else
+                    {
+                        arErrors[i] = -1073446910; // IVAR2_E_INVALIDITEM
+                        Tracer.TraceInfo("CRtServer.GetItems srvHandle {0} IVAR2_E_INVALIDITEM",
+                            arServerHandles[i]);
+                    }
                 }
             }
             return rtItems;

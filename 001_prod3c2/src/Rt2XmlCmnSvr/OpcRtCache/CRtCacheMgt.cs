@@ -79,6 +79,8 @@ namespace Rt2XmlCmnSvr
                 {
                     Tracer.TraceInfo("\tCRtSubgroup.RemoveItem rate {0}, clientHandle {1}, item '{2}'", m_UpdateRate, clientHandle, rtItem.Item.RuntimeName);
                     m_RtItems.Remove(clientHandle);
+                    m_ChangedItems.Remove(rtItem);
+                    m_NewItems.Remove(rtItem);
                     if (m_RtItems.Count == 0)
                     {
                         StopClientUpdates();
@@ -332,6 +334,7 @@ namespace Rt2XmlCmnSvr
                 {
                     subgroup.RemoveAllItems(ref lRtItems);
                 }
+                m_Items.Clear();
             }
 
             if (lRtItems.Count > 0)

@@ -391,7 +391,7 @@ namespace Rt2XmlCmnSvr.Utilities
 		{
 			if (errorCode is System.Int32)
 			{
-				errorCode = Converter.HResult_Opc2INSInfo2((Int32)errorCode);
+				errorCode = (Int32)Converter.HResult_Opc2INSInfo2((Int32)errorCode);
 			}
 			else if (errorCode is System.Int32[])
 			{
@@ -463,7 +463,7 @@ namespace Rt2XmlCmnSvr.Utilities
 		{
 			if (errorCode is System.Int32)
 			{
-				errorCode = Converter.HResult_Opc2IVar2((Int32)errorCode);
+				errorCode = (Int32)Converter.HResult_Opc2IVar2((Int32)errorCode);
 			}
 			else if (errorCode is System.Int32[])
 			{
@@ -528,7 +528,7 @@ namespace Rt2XmlCmnSvr.Utilities
 				for (int i = 0; i < a.Length; i++)
 				{
 					string s = a[i];
-					int index = s.IndexOf('\0');
+					int index = (s != null) ? s.IndexOf('\0') : -1;
 
 					// zero termination found
 					if (index >= 0)
