@@ -346,12 +346,12 @@ namespace Rt2XmlCmnSvr
         int INSInfo2.RegisterForRequest(string Prefix, IRegisterCallback2 pCB, object pDisp, out int Cookie)
         {
             Cookie = 0;
-            return -2147467263; //= E_NOTIMPL
+            return ErrorCodes.E_NOTIMPL;
         }
 
         int INSInfo2.UnregisterForRequest(int Cookie)
         {
-            return -2147467263; //= E_NOTIMPL
+            return ErrorCodes.E_NOTIMPL;
         }
 
         #endregion
@@ -396,7 +396,7 @@ namespace Rt2XmlCmnSvr
                     if (Group != null)
                         Group.RemoveAllItems(MyServer);
                     else
-                        hr = -2147467259; //= E_FAIL
+                        hr = ErrorCodes.E_FAIL;
                 }
             }
             catch (Exception exc)
@@ -524,7 +524,7 @@ namespace Rt2XmlCmnSvr
                         TimeStamps = TimeS;
                     }
                     else
-                        hr = -2147467263; //= E_NOTIMPL
+                        hr = ErrorCodes.E_NOTIMPL;
             }
             catch (Exception exc)
             {
@@ -540,7 +540,7 @@ namespace Rt2XmlCmnSvr
         {
             pReqID = 0;
             pErrors = null;
-            return -2147467263; //= E_NOTIMPL
+            return ErrorCodes.E_NOTIMPL;
         }
 
         int IVar2.ReadVarCyclic(object Names, object ServerHandles, object ClientHandles, IReadVarAsyncCallback2 clientCallback,
@@ -674,12 +674,12 @@ namespace Rt2XmlCmnSvr
 
         int IVar2.Resume(int ReqID)
         {
-            return -2147467263; //= E_NOTIMPL
+            return ErrorCodes.E_NOTIMPL;
         }
 
         int IVar2.Suspend(int ReqID)
         {
-            return -2147467263; //= E_NOTIMPL
+            return ErrorCodes.E_NOTIMPL;
         }
 
         // Write a value to an item. The item is identified either by its item
@@ -722,7 +722,7 @@ namespace Rt2XmlCmnSvr
                         Converter.HResult_Opc2IVar2(ref Errors);
                     }
                     else
-                        hr = -2147467263; //= E_NOTIMPL
+                        hr = ErrorCodes.E_NOTIMPL;
                 }
             }
             catch (Exception exc)
@@ -739,7 +739,7 @@ namespace Rt2XmlCmnSvr
         {
             pReqID = 0;
             pErrors = null;
-            return -2147467263; //= E_NOTIMPL
+            return ErrorCodes.E_NOTIMPL;
         }
 
         #endregion

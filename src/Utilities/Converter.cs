@@ -335,9 +335,9 @@ namespace Rt2XmlCmnSvr.Utilities
 			if (result.Name == Opc.ResultID.Da.S_CLAMP.Name) return ErrorCodes.S_CLAMP;
 			if (result.Name == Opc.ResultID.Da.E_INVALID_PID.Name) return ErrorCodes.E_INVALID_PID;
 			if (result.Name == Opc.ResultID.Da.S_DATAQUEUEOVERFLOW.Name) return ErrorCodes.S_DATAQUEUEOVERFLOW;
-			if (result.Name == Opc.ResultID.Da.E_READONLY.Name) return unchecked((int)0xC0040006);
-			if (result.Name == Opc.ResultID.Da.E_WRITEONLY.Name) return unchecked((int)0xC0040006);
-			if (result.Name == Opc.ResultID.E_NETWORK_ERROR.Name) return unchecked((int)0x80010105);
+			if (result.Name == Opc.ResultID.Da.E_READONLY.Name) return ErrorCodes.E_READONLY;
+			if (result.Name == Opc.ResultID.Da.E_WRITEONLY.Name) return ErrorCodes.E_WRITEONLY;
+			if (result.Name == Opc.ResultID.E_NETWORK_ERROR.Name) return ErrorCodes.E_NETWORK_ERROR;
 			if (result.Succeeded()) return ErrorCodes.S_OK;
 
 			return ErrorCodes.E_FAIL;
@@ -352,7 +352,7 @@ namespace Rt2XmlCmnSvr.Utilities
 				case ErrorCodes.E_BADTYPE:
 					insCode = ErrorCodes.E_FAIL;
 					break;
-				case unchecked((int)0xC0040006): // bad access rights
+				case ErrorCodes.E_READONLY: // bad access rights
 					insCode = ErrorCodes.E_FAIL;
 					break;
 				case ErrorCodes.E_UNKNOWN_ITEM_NAME:
@@ -424,7 +424,7 @@ namespace Rt2XmlCmnSvr.Utilities
 				case ErrorCodes.E_BADTYPE:
 					insCode = unchecked((int)0xC0048001);
 					break;
-				case unchecked((int)0xC0040006): // bad access rights
+				case ErrorCodes.E_READONLY: // bad access rights
 					insCode = unchecked((int)0xC0048005);
 					break;
 				case ErrorCodes.E_UNKNOWN_ITEM_NAME:
