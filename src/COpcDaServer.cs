@@ -26,9 +26,9 @@ namespace Rt2XmlCmnSvr
             // Find the index in the ordered array of update rates.
             int soapTimeout = (int)CSettings.Settings.Configuration.SOAPTimeout;
             int iIdx = 0;
-            for (int idx = 0; idx < m_AllUdateRates.Length; idx++)
+            for (int idx = 0; idx < m_AllUpdateRates.Length; idx++)
             {
-                if (m_AllUdateRates[idx] < soapTimeout)
+                if (m_AllUpdateRates[idx] < soapTimeout)
                 {
                     iIdx++;
                 }
@@ -38,10 +38,10 @@ namespace Rt2XmlCmnSvr
                 }
             }
             // Alocate a part of the array to the supported update rates.
-            m_SupportedUdateRates = new Int32[iIdx];
+            m_SupportedUpdateRates = new Int32[iIdx];
             for (int i = 0; i < iIdx; i++)
             {
-                m_SupportedUdateRates[i] = m_AllUdateRates[i];
+                m_SupportedUpdateRates[i] = m_AllUpdateRates[i];
             }
         }
 
@@ -260,14 +260,14 @@ namespace Rt2XmlCmnSvr
 
         public Int32 RevisedUpdateRate(Int32 requestedRate)
         {
-            // The supported update rates are m_SupportedUdateRats[]
-            // result is the one just greater or equal to m_SupportedUdateRats[]
-            Int32 revisedUpdateRate = m_SupportedUdateRates[m_SupportedUdateRates.Length - 1];
-            for (int i = 0; i < m_SupportedUdateRates.Length; i++)
+            // The supported update rates are m_SupportedUpdateRates[]
+            // result is the one just greater or equal to m_SupportedUpdateRates[]
+            Int32 revisedUpdateRate = m_SupportedUpdateRates[m_SupportedUpdateRates.Length - 1];
+            for (int i = 0; i < m_SupportedUpdateRates.Length; i++)
             {
-                if (requestedRate <= m_SupportedUdateRates[i])
+                if (requestedRate <= m_SupportedUpdateRates[i])
                 {
-                    revisedUpdateRate = m_SupportedUdateRates[i];
+                    revisedUpdateRate = m_SupportedUpdateRates[i];
                     break;
                 }
             }
@@ -1012,7 +1012,7 @@ namespace Rt2XmlCmnSvr
             // Request the server to use the highest supported update rate for the SubscriptionPingRate.
             // If the changes are transmitted, they are returned with a server update rate.
             // The Subscribe function returns the update rate that will be used
-            Int32 SubscriptionPingRate = m_SupportedUdateRates[m_SupportedUdateRates.Length - 1];
+            Int32 SubscriptionPingRate = m_SupportedUpdateRates[m_SupportedUpdateRates.Length - 1];
 
             ReplyBase reply = null;
 
@@ -1020,22 +1020,22 @@ namespace Rt2XmlCmnSvr
             // It is influenced by blocked threads and varying send/receive times.
             // As soon as the timeDiffWebService is negative, the SPR request timeouts.
             TimeSpan timeDiffWebService = this.TimeDiffWebService;
-            TimeSpan timeDiffWebServiceMargin = TimeSpan.FromMilliseconds(m_SupportedUdateRates[0]);
+            TimeSpan timeDiffWebServiceMargin = TimeSpan.FromMilliseconds(m_SupportedUpdateRates[0]);
 
             while (true)
             {
-                string[] yServerSubHandles = null;
+                string[] arServerSubHandles = null;
                 lock (this)
                 {
                     m_ServerSubHandlesChanged = false;
                     Int32 nSubHandles = m_ServerSubHandles.Keys.Count;
                     if (nSubHandles > 0)
                     {
-                        yServerSubHandles = new string[nSubHandles];
+                        arServerSubHandles = new string[nSubHandles];
                         UInt32 idx = 0;
                         foreach (string serverSubHandle in m_ServerSubHandles.Keys)
                         {
-                            yServerSubHandles[idx++] = serverSubHandle;
+                            arServerSubHandles[idx++] = serverSubHandle;
                         }
                     }
                     else
@@ -1064,7 +1064,7 @@ namespace Rt2XmlCmnSvr
                         DateTime sendTime = DateTime.UtcNow;
                         DateTime holdTime = sendTime + timeDiffWebService + timeDiffWebServiceMargin;
                         reply = SubscriptionPolledRefresh(
-                                            options, yServerSubHandles,
+                                            options, arServerSubHandles,
                                             holdTime, true, SubscriptionPingRate,
                                             false,
                                             out invalidHandles, out rItemLists, out errors,
@@ -1109,7 +1109,7 @@ namespace Rt2XmlCmnSvr
                     ID, InvalidServerSubHandles.Length);
                 subscriptionOk = false;
 
-                UInt32 IsHandleDeleted = 0;
+                UInt32 nDeletedHandles = 0;
                 lock (this)
                 {
                     for (Int32 i = 0; i < InvalidServerSubHandles.Length; i++)
@@ -1118,7 +1118,7 @@ namespace Rt2XmlCmnSvr
                             && InvalidServerSubHandles[i] != ""
                             && m_ServerSubHandles.ContainsKey(InvalidServerSubHandles[i]))
                         {   // This InvalidserverSubHandle is recognised so this service did not clean up before deleting\the subscription
-                            IsHandleDeleted++;
+                            nDeletedHandles++;
                             Tracer.TraceError("COpcDaServer.SubscriptionPolledRefresh removed handle '{0}'",
                                 InvalidServerSubHandles[i]);
                         }
@@ -1128,12 +1128,12 @@ namespace Rt2XmlCmnSvr
                                 InvalidServerSubHandles[i] == null ? "null" : InvalidServerSubHandles[i]);
                         }
                     }
-                    if (IsHandleDeleted != 0)
+                    if (nDeletedHandles != 0)
                     {
                         m_ServerSubHandles.Clear();
                     }
                 }
-                if (IsHandleDeleted != 0)
+                if (nDeletedHandles != 0)
                 {
                     OnSubscriptionFailed();
                 }
@@ -1180,12 +1180,12 @@ namespace Rt2XmlCmnSvr
         private String m_Url;
         private String m_Username;
         private String m_Password;
-        private static Int32[] m_AllUdateRates = 
+        private static Int32[] m_AllUpdateRates = 
         {
             200, 500,  1000,  2000,  3000,  5000, // Supported by RT WinAC 
             1000, 2000, 5000, 10000, 20000, 60000 // Supported by RT WinCC
         };
-        private Int32[] m_SupportedUdateRates;
+        private Int32[] m_SupportedUpdateRates;
         private volatile Boolean m_bIsConnected = false;
         private Int32 m_Port = 0;
         private Opc.ConnectData m_ConnectData = null;

@@ -556,7 +556,7 @@ namespace Rt2XmlCmnSvr
             COpcDaServer Server = MyServer;
             CItem[] rtItems = null;
             int[] ClientHandleArray = (int[])ClientHandles;
-            int[] RUR = (int[])RequestedUpdateRates;
+            int[] RequestedRates = (int[])RequestedUpdateRates;
             int[] RevisedRates = new Int32[ClientHandleArray.Length];
             int[] Errs = new Int32[ClientHandleArray.Length];
 
@@ -580,7 +580,7 @@ namespace Rt2XmlCmnSvr
             try
             {
                 Monitor.Enter(this);
-                CyclicItems = Group.AddItems(Server, rtItems, ref ClientHandleArray, ref RUR, ref RevisedRates, ref Errs);
+                CyclicItems = Group.AddItems(Server, rtItems, ref ClientHandleArray, ref RequestedRates, ref RevisedRates, ref Errs);
                 //
                 Server.Subscribe(CyclicItems);
             }

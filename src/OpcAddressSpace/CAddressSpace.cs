@@ -548,34 +548,34 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
       if (brwsPosition.IsBrowsed == false) {
         // Get children.
         XmlQualifiedName[] PropertyNames = null;
-        string ItemPath = "";
-        string ItemName = "";
+        string LocaleID = "";
+        string ClientRequestHandle = "";
         string continuationPoint = "";
         int MaxElementsReturned = 0; // all available
-        OpcXml.Da10.browseFilter s = OpcXml.Da10.browseFilter.all;
+        OpcXml.Da10.browseFilter BrowseFilter = OpcXml.Da10.browseFilter.all;
         string sWildcard = "*";
         string sVendorFilter = "";
         bool bRetrieveAll = true;
-        bool pBrowseDirectionBoth = false;
-        bool pBrowseStatic = false;
+        bool bReturnPropertyValues = false;
+        bool bReturnErrorText = false;
         bool pMore = false;
         OpcXml.Da10.ReplyBase ppReply = null;
         OpcXml.Da10.BrowseElement[] browseElements = null;
         OpcXml.Da10.OPCError[] Errors = null;
         try {
           ppReply = m_TheServer.Browse(PropertyNames,
-                                ItemPath,
-                                ItemName,
+                                LocaleID,
+                                ClientRequestHandle,
                                 brwsPosition.ItemPath,
                                 brwsPosition.ItemName,
                                 ref continuationPoint,
                                 MaxElementsReturned,
-                                s,
+                                BrowseFilter,
                                 sWildcard,
                                 sVendorFilter,
                                 bRetrieveAll,
-                                pBrowseDirectionBoth,
-                                pBrowseStatic,
+                                bReturnPropertyValues,
+                                bReturnErrorText,
                                 out browseElements,
                                 out Errors,
                                 out pMore);
@@ -603,18 +603,18 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
             if (pMore && (continuationPoint != null) && (continuationPoint.Length > 0)) {
               try {
                 ppReply = m_TheServer.Browse(PropertyNames,
-                     ItemPath,
-                     ItemName,
+                     LocaleID,
+                     ClientRequestHandle,
                      brwsPosition.ItemPath,
                      brwsPosition.ItemName,
                      ref continuationPoint,
                      MaxElementsReturned,
-                     s,
+                     BrowseFilter,
                      sWildcard,
                      sVendorFilter,
                      bRetrieveAll,
-                     pBrowseDirectionBoth,
-                     pBrowseStatic,
+                     bReturnPropertyValues,
+                     bReturnErrorText,
                      out browseElements,
                      out Errors,
                      out pMore);

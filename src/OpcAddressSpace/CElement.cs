@@ -29,9 +29,9 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace
 
 			if (opcElem.Properties != null)
 			{
-				foreach (ItemProperty properiy in opcElem.Properties)
+				foreach (ItemProperty property in opcElem.Properties)
 				{
-					CProperty p = root.GetProperty(properiy);
+					CProperty p = root.GetProperty(property);
 					if (p != null)
 					{
 						// store opc properties of CElement
