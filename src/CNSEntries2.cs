@@ -45,10 +45,7 @@ namespace Rt2XmlCmnSvr
             this.m_OpcPosition = pos;
 
             this.m_Filter = new NSFilter(nsOrdering, nsFilter, nsSpecType);
-            {
-                IEnumerable<CElement> children = pos.Children.Values;
-                this.m_OpcEnumerator = children.GetEnumerator();
-            }
+            this.m_OpcEnumerator = pos.Children.Values.GetEnumerator();
         }
 
         Object INSEntries2.AttributeIDs

@@ -57,7 +57,7 @@ namespace Rt2XmlCmnSvr
 
         public Int32 Initialize(String sUrl)
         {
-            Int32 hr = (Int32)ErrorCodes.E_FAIL;
+            Int32 hr = ErrorCodes.E_FAIL;
             try
             {
                 Tracer.TraceInfo("> COpcDaServer.Initialize '{0}", (sUrl != null && sUrl.Contains("@")) ? "<url with credentials>" : sUrl);
@@ -336,7 +336,7 @@ namespace Rt2XmlCmnSvr
                     }
                     else
                     {
-                        arErrors[i] = (Int32)ErrorCodes.E_INVALID_ITEM_NAME;
+                        arErrors[i] = ErrorCodes.E_INVALID_ITEM_NAME;
                         arQualities[i] = Rt2XmlCmnSvr.Utilities.Converter.m_IvarQualityBad;
                         arTimestamps[i] = DateTime.UtcNow;
                     }
@@ -391,11 +391,11 @@ namespace Rt2XmlCmnSvr
                     }
                     lock (m_ReadWriteLock)
                     {
-                        ReplyBase read = Write(options, itemList, returnValues, out replyList, out errors);
+                        Write(options, itemList, returnValues, out replyList, out errors);
                     }
                 }
                 j = 0;
-                Int32 hrBase = (Int32)ErrorCodes.E_INVALID_ITEM_NAME;
+                Int32 hrBase = ErrorCodes.E_INVALID_ITEM_NAME;
                 ResultID rId = null;
                 for (int i = 0; i < items.Length; i++)
                 {
@@ -483,7 +483,7 @@ namespace Rt2XmlCmnSvr
                     CItemSubscriber subscriber = arSubscribers[i];
                     if (subscriber != null)
                     {
-                        UInt32 iOldRate = (UInt32)subscriber.Item.UpdateRate;
+                        UInt32 iOldRate = subscriber.Item.UpdateRate;
                         UInt32 iNewRate = subscriber.Item.RemoveSubscriber(subscriber);
                         if (iNewRate != iOldRate)
                         {
@@ -844,7 +844,7 @@ namespace Rt2XmlCmnSvr
 
         private Int32 InitializeXmlService(String sUrl)
         {
-            Int32 hr = (Int32)ErrorCodes.E_FAIL;
+            Int32 hr = ErrorCodes.E_FAIL;
             if (m_Url == null) throw new System.ArgumentNullException("url");
 
             try
@@ -871,7 +871,7 @@ namespace Rt2XmlCmnSvr
                 if (IsConnected)
                 {
                     Tracer.Trace0("Service {0} connected.", m_Url);
-                    hr = (Int32)ErrorCodes.S_OK;
+                    hr = ErrorCodes.S_OK;
                 }
             }
             catch (WebException e)
@@ -917,9 +917,8 @@ namespace Rt2XmlCmnSvr
                     {
                         CheckStatus();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        string s = e.Message;
                     }
                     if (!IsConnected)
                     {	// sleep and try again
@@ -1003,8 +1002,7 @@ namespace Rt2XmlCmnSvr
             }
             Tracer.TraceInfo("COpcDaServer {0} SubscriptionPolledRefresh thread {1}, loop started", ID, myThreadID);
 
-            RequestOptions options = null;
-            options = new RequestOptions();
+            RequestOptions options = new RequestOptions();
             options.ReturnErrorText = false;     // do not get the optional error strings from the server
             options.ReturnItemName = false;      // client and server use the same item names
             options.ReturnItemTime = true;       // get the optional item timestamps

@@ -34,7 +34,6 @@ namespace Rt2XmlCmnSvr
                         if (m_OpcServers.ContainsKey(sUrl))
                         {
                             Tracer.TraceError("COpcServerMgt.GetServer, server {0} released", sUrl);
-                            theOpcServer = null;
                             theOpcServer = m_OpcServers[sUrl];
                         }
                         else

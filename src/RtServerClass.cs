@@ -792,8 +792,7 @@ namespace Rt2XmlCmnSvr
         {
             get
             {
-                CBranch Branch = (CBranch)MyAddressSpace.GlobalLookup(m_ActualPosition);
-                return Branch;
+                return (CBranch)MyAddressSpace.GlobalLookup(m_ActualPosition);
             }
         }
 

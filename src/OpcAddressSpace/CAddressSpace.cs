@@ -37,8 +37,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace {
     }
 
     public CBranch BrowseDown(string path, string nodeName) {
-      CBranch result = null;
-      result = (CBranch)GlobalLookup(path);
+      CBranch result = (CBranch)GlobalLookup(path);
 
       if (result != null) {
         CElement element = result.Lookup(nodeName);

@@ -129,7 +129,7 @@ namespace Rt2XmlCmnSvr.OpcAddressSpace
 				string [] propDescs = new string[m_Properties.Count];
 				for (int propIx = 0; propIx < m_Properties.Count; propIx++)
 				{
-					CProperty ppty = (CProperty)m_Properties[propIx];
+					CProperty ppty = m_Properties[propIx];
 					propIDs[propIx] = ppty.Code;
 					propTypes[propIx] = (short)ppty.DataType;
 					propDescs[propIx] = ppty.Description;

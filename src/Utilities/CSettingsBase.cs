@@ -56,7 +56,7 @@ namespace Rt2XmlCmnSvr.Utilities
 			try
 			{
 				string parameterValue = (string)m_ConfigManager.ReadParam(section, parameter);
-				if (parameterValue != (string)null)
+				if (parameterValue != null)
 				{
 					uint val = Convert.ToUInt32(parameterValue);
 					value = val != 0;
@@ -78,7 +78,7 @@ namespace Rt2XmlCmnSvr.Utilities
 			try
 			{
 				string parameterValue = (string)m_ConfigManager.ReadParam(section, parameter);
-				if (parameterValue != (string)null)
+				if (parameterValue != null)
 				{
 					value = Convert.ToChar(parameterValue);
 					bValue = true;
@@ -99,7 +99,7 @@ namespace Rt2XmlCmnSvr.Utilities
 			try
 			{
 				string parameterValue = (string)m_ConfigManager.ReadParam(section, parameter);
-				if (parameterValue != (string)null)
+				if (parameterValue != null)
 				{
 					value = Convert.ToUInt32(parameterValue);
 					bValue = true;
@@ -120,7 +120,7 @@ namespace Rt2XmlCmnSvr.Utilities
 			try
 			{
 				string parameterValue = (string)m_ConfigManager.ReadParam(section, parameter);
-				if (parameterValue != (string)null)
+				if (parameterValue != null)
 				{
 					value = Convert.ToUInt64(parameterValue);
 					bValue = true;
@@ -141,7 +141,7 @@ namespace Rt2XmlCmnSvr.Utilities
 			try
 			{
 				string parameterValue = (string)m_ConfigManager.ReadParam(section, parameter);
-				if (parameterValue != (string)null)
+				if (parameterValue != null)
 				{
 					value = Convert.ToInt64(parameterValue);
 					bValue = true;
@@ -162,7 +162,7 @@ namespace Rt2XmlCmnSvr.Utilities
 			try
 			{
 				string parameterValue = (string)m_ConfigManager.ReadParam(section, parameter);
-				if (parameterValue != (string)null)
+				if (parameterValue != null)
 				{
 					value = parameterValue;
 					bValue = true;

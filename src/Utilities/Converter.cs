@@ -197,11 +197,7 @@ namespace Rt2XmlCmnSvr.Utilities
 		#region Quality_SDK2INS
 		static public short Quality(Opc.Da.Quality quality)
 		{
-			short result = m_IvarQualityGood;
-
-			result = quality.GetCode();
-
-			return result;
+			return quality.GetCode();
 		}
 
 		#endregion
@@ -217,10 +213,8 @@ namespace Rt2XmlCmnSvr.Utilities
 		#region Quality IVar2
 		static bool DiscardValue(short iVarQos)
 		{
-			bool result;
 			// bad quality, except bad with last known value
-			result = ((iVarQos & 0xC0) == 0) && ((iVarQos & 0xFC) != 0x14);
-			return result;
+			return ((iVarQos & 0xC0) == 0) && ((iVarQos & 0xFC) != 0x14);
 		}
 
 		#endregion
@@ -398,7 +392,7 @@ namespace Rt2XmlCmnSvr.Utilities
 				Int32[] errors = (System.Int32[])errorCode;
 				for (int i = 0; i < errors.Length; i++)
 				{
-					errors[i] = (Int32)Converter.HResult_Opc2INSInfo2((Int32)errors[i]);
+					errors[i] = (Int32)Converter.HResult_Opc2INSInfo2(errors[i]);
 				}
 			}
 			else if (errorCode is System.Int64)
@@ -410,7 +404,7 @@ namespace Rt2XmlCmnSvr.Utilities
 				Int64[] errors = (System.Int64[])errorCode;
 				for (int i = 0; i < errors.Length; i++)
 				{
-					errors[i] = Converter.HResult_Opc2INSInfo2((Int64)errors[i]);
+					errors[i] = Converter.HResult_Opc2INSInfo2(errors[i]);
 				}
 			}
 		}
@@ -470,7 +464,7 @@ namespace Rt2XmlCmnSvr.Utilities
 				Int32[] errors = (System.Int32[])errorCode;
 				for (int i = 0; i < errors.Length; i++)
 				{
-					errors[i] = (Int32)Converter.HResult_Opc2IVar2((Int32)errors[i]);
+					errors[i] = (Int32)Converter.HResult_Opc2IVar2(errors[i]);
 				}
 			}
 			else if (errorCode is System.Int64)
@@ -482,7 +476,7 @@ namespace Rt2XmlCmnSvr.Utilities
 				Int64[] errors = (System.Int64[])errorCode;
 				for (int i = 0; i < errors.Length; i++)
 				{
-					errors[i] = Converter.HResult_Opc2IVar2((Int64)errors[i]);
+					errors[i] = Converter.HResult_Opc2IVar2(errors[i]);
 				}
 			}
 		}

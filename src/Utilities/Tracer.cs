@@ -279,9 +279,8 @@ namespace Rt2XmlCmnSvr.Utilities
 				string szTrace = string.Format("{0}\n", text);
 				TraceSrv.Trace(srvID, level, szTrace);
 			}
-			catch (Exception Ex)
+			catch (Exception)
 			{
-				string errText = Ex.Message;
 			}
 		}
 		private static void DoTrace(uint srvID, uint level, string format, string text)
