@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Rt2XmlCmnSvr.Tests
 {
-    // the rules the jobs rest on
+    // the rules the INSInfo2 and IVar2 calls rest on
     public class RuleTests
     {
         private static readonly object Missing = System.Reflection.Missing.Value;

@@ -9,8 +9,8 @@ using Move = Siemens.MELBOURNE_Lib.tagNS2_MoveDirection;
 
 namespace Rt2XmlCmnSvr.Tests
 {
-    // Jobs 1 to 5: the namespace, through INSInfo2
-    public class NamespaceJobTests
+    // the namespace, through INSInfo2
+    public class NamespaceTests
     {
         [Fact]
         public void Connect_PrefixThenUrlWithCredentials_RuntimeNamesCarryThePrefix()

@@ -6,8 +6,8 @@ using Rights = Siemens.MELBOURNE_Lib.__MIDL___MIDL_itf_MelbReg_0216_0002;
 
 namespace Rt2XmlCmnSvr.Tests
 {
-    // Jobs 6 to 10: the variables, through IVar2
-    public class VariableJobTests
+    // the variables, through IVar2
+    public class VariableTests
     {
         private static readonly object Missing = System.Reflection.Missing.Value;
 

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Rt2XmlCmnSvr.Tests
 {
-    // Jobs 11 to 13: server down and up, settings, traces (one class: the last two read standard error)
-    public class BehindJobsTests
+    // server down and up, settings, traces (one class: the last two read standard error)
+    public class ReconnectSettingsTracesTests
     {
         private static readonly object Missing = System.Reflection.Missing.Value;
 
