@@ -18,19 +18,19 @@ namespace Siemens.SOPCCONFIGSRV_Lib
         {
         }
 
-        public void OnTraceSettingsChange(int a, uint b, int c, int d, int e, uint f, uint g)
+        public void OnTraceSettingsChange(int bTraceEnable, uint dwTraceLevel, int bFastTrace, int bSeparateFilePerClient, int bLowTimeResolution, uint dwTraceMaxBackFiles, uint dwMaxEntries)
         {
             if (this.m_OnTraceSettingsChangeDelegate != null)
             {
-                this.m_OnTraceSettingsChangeDelegate(a, b, c, d, e, f, g);
+                this.m_OnTraceSettingsChangeDelegate(bTraceEnable, dwTraceLevel, bFastTrace, bSeparateFilePerClient, bLowTimeResolution, dwTraceMaxBackFiles, dwMaxEntries);
             }
         }
 
-        public void OnShutdownSettingsChange(int a, string b, uint c)
+        public void OnShutdownSettingsChange(int bForceShutdown, string Reason, uint dwDelay)
         {
             if (this.m_OnShutdownSettingsChangeDelegate != null)
             {
-                this.m_OnShutdownSettingsChangeDelegate(a, b, c);
+                this.m_OnShutdownSettingsChangeDelegate(bForceShutdown, Reason, dwDelay);
             }
         }
     }
